@@ -188,7 +188,7 @@ namespace PerfectRandom.Sulfur.Core
             s.Write();
         }
 
-        /// <summary>Re-seats the saved equipment and refills the backpack and resources from the active save.</summary>
+        /// <summary>Re-seats the saved equipment, refills the backpack and resources from the active save, then refreshes the HUD.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void LoadEquipmentData()
         {
@@ -201,6 +201,7 @@ namespace PerfectRandom.Sulfur.Core
             foreach (var kv in s.backpack) bag.AddItem(AssetAccess.GetAsset(new ItemId(kv.Key)), kv.Value);
             PlayerUnit.Stats.resources.Clear();
             foreach (var kv in s.resources) PlayerUnit.Stats.resources[kv.Key] = kv.Value;
+            (EquipmentManager.CurrentHoldable as Weapon)?.UpdateAmmo();
         }
 
         /// <summary>Death: the equipment, the backpack and the resources are lost.</summary>
