@@ -6,6 +6,7 @@ using HarmonyLib;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PerfectRandom.Sulfur.Core;
+using PerfectRandom.Sulfur.Core.Items;
 using PerfectRandom.Sulfur.Core.Stats;
 using PerfectRandom.Sulfur.Core.Units;
 using Xunit;
@@ -69,6 +70,8 @@ namespace ImprovisedAmmo.Tests
         {
             var p = new Play("bag Item_Rock 12", "bag Item_Rubber 6", "ammo 30");
             var gun = p.Game.Held;
+            var hands = p.Game.Manager.EquipmentManager;
+            hands.AddUsableToHands(InventoryItem.Create(AssetAccess.GetAsset(ItemIds.Weapon_Pistol), 12), InventorySlot.Weapon2);
             var o = p.Run("press", "wait 0.3", "status");
             Assert.Contains("[Sound] UpgradeUnlock", o);
             Assert.Contains("[Menu] > Ammo_9mm 30", o);
@@ -84,9 +87,12 @@ namespace ImprovisedAmmo.Tests
             Assert.DoesNotContain("[Menu]", o);
             Assert.Equal(5, p.InBag("Item_Rubber"));
 
-            o = p.Run("press", "wait 0.3", "drop", "release", "wait 1");
-            Assert.DoesNotContain("[Alert]", o);             // the gun left the hands: the menu closed
-            Assert.Equal(5, p.InBag("Item_Rubber"));
+            p.Run("press", "wait 0.3", "scroll 1");          // up: Rock
+            hands.SelectNext(1);
+            o = p.Run("release", "wait 1", "status");
+            Assert.DoesNotContain("[Alert]", o);             // another gun in the hands: the menu closed
+            Assert.DoesNotContain("[Menu]", o);
+            Assert.Same(Play.Row("Item_Rubber"), Improvised.Selected(gun));
         }
 
         [Fact]
@@ -152,6 +158,7 @@ namespace ImprovisedAmmo.Tests
             var later = new Play("load", "status");
             Assert.Equal(10, later.Game.Held.iAmmoCurrent);
             Assert.Same(Play.Row("Item_Rubber"), Improvised.Top(later.Game.Held));
+            Assert.Same(Play.Row("Item_Rubber"), Improvised.Selected(later.Game.Held));
             Assert.Contains("[Status] HUD ammo counter: 72,", later.Output);
             Assert.Equal(42, later.Game.Player.Stats.GetWorldResource(Nine));
         }
@@ -244,7 +251,8 @@ namespace ImprovisedAmmo.Tests
         public void FrenchPlayersReadFrench()
         {
             var p = new Play("bag Item_Rock 3", "lang Français");
-            Assert.Contains("[Alert] Improvisé : Rock · 5 par objet", p.Run("press", "release"));
+            Assert.Contains("[Menu] card Munitions normales", p.Run("press", "wait 0.3", "status"));
+            Assert.Contains("[Alert] Improvisé : Rock · 5 par objet", p.Run("scroll -1", "release"));
         }
     }
 }
