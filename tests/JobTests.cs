@@ -137,8 +137,10 @@ namespace ImprovisedAmmo.Tests
         [Fact]
         public void AnEmptyReserveFallsBackToTheFirstAutomaticAmmo()
         {
-            var p = new Play("bag Item_Brain 2", "bag Item_Rock 1", "ammo 0", "fire 12", "reload");
-            Assert.Equal(5, p.Game.Held.iAmmoCurrent);       // Brain is not automatic, Rock is
+            var p = new Play("bag Item_Brain 2", "ammo 0", "fire 12", "reload");
+            Assert.Equal(0, p.Game.Held.iAmmoCurrent);       // Brain is not automatic
+            p.Run("bag Item_Rock 1", "reload");
+            Assert.Equal(5, p.Game.Held.iAmmoCurrent);
             Assert.Equal(0, p.InBag("Item_Rock"));
             Assert.Equal(2, p.InBag("Item_Brain"));
             using (Play.Set(Plugin.AutoFallback, false))
@@ -201,10 +203,10 @@ namespace ImprovisedAmmo.Tests
                 var p = new Play("bag Item_GoblinSkin 2", "ammo 30", "press", "release", "wait 1");
                 p.Game.Held.critChance = 0f;
                 Assert.Contains("[Hit] NPC takes 72 (critical)", p.Run("hit Item_GoblinSkin,Item_GoblinEye"));
-                Assert.DoesNotContain("critical", p.Run("hit Item_DogSkin"));
                 var melee = Play.Capture(() => p.Game.Target.ReceiveDamage(10f,
                     new DamageSourceData { sourceWeapon = p.Game.Held, isPlayer = true, melee = true }, default, null));
                 Assert.DoesNotContain("critical", melee);
+                Assert.DoesNotContain("critical", p.Run("hit Item_DogSkin"));
                 using (Play.Set(Plugin.KinCrit, 0f))
                     Assert.DoesNotContain("critical", p.Run("hit Item_GoblinSkin,Item_GoblinEye"));
             }
