@@ -78,7 +78,7 @@ namespace ImprovisedAmmo.Tests
             var t = AmmoTable.Defaults();
             AmmoDef Row(string item) => t.Ammo.Find(a => a.Item == item);
             Assert.Equal(0.25f, Row("Item_Stick").Xp);      // 0.24 clamped up
-            Assert.Equal(0.56f, Row("Item_Rubber").Xp);
+            Assert.Equal(0.38f, Row("Item_Potato").Xp);     // 0.375 rounded to two places
             Assert.Equal(0.8f, Row("Item_Brain").Xp);       // 0.9 clamped down
             Assert.False(Row("Item_MycotaSquamata").Kin);
             Assert.True(Row("Item_RobotFlesh").Kin);
