@@ -28,7 +28,6 @@ namespace ImprovisedAmmo.Example
 {
     public class Game
     {
-        public const string Guid = "meltetec.sulfur.improvisedammo";
         /// <summary>Each command is followed by one frame; `wait` runs as many as its seconds take.</summary>
         public const float FrameTime = 0.05f;
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
@@ -98,7 +97,7 @@ namespace ImprovisedAmmo.Example
         /// <summary>The plug-in loads with the first act of play, after the other plug-in if it is installed.</summary>
         public void Load()
         {
-            if (Chainloader.PluginInfos.ContainsKey(Guid)) return;
+            if (Chainloader.PluginInfos.ContainsKey(PluginInfo.Guid)) return;
             if (battleImprove) Chainloader.Load(typeof(BattleImprove.BattleImprovePlugin).Assembly);
             Chainloader.Load(typeof(ImprovisedAmmo.Plugin).Assembly);
         }
@@ -117,20 +116,16 @@ namespace ImprovisedAmmo.Example
             switch (words[0])
             {
                 case "battleimprove":
-                    if (Chainloader.PluginInfos.ContainsKey(Guid))
+                    if (Chainloader.PluginInfos.ContainsKey(PluginInfo.Guid))
                         Console.WriteLine("[Game] too late: the plug-in has loaded already");
                     battleImprove = true;
                     return;
                 case "lang":
                     LocalizationManager.CurrentLanguage = arg ?? "English";
                     return;
-                case "wait":
-                    Load();
-                    Wait(Number(arg));
-                    return;
             }
             Load();
-            var key = Keyboard.current[Chainloader.PluginInfos[Guid].Instance.Config.Bind("Controls", "CycleKey", Key.B, "").Value];
+            var key = Keyboard.current[Plugin.CycleKey.Value];
             switch (words[0])
             {
                 case "bag": Ui.PlayerBackpackGrid.AddItem(Item(arg), Count(words)); break;
@@ -138,6 +133,7 @@ namespace ImprovisedAmmo.Example
                     Player.Stats.resources[Gun.inventoryItem.UsesResource] = (int)Number(arg);
                     Gun.UpdateAmmo();
                     break;
+                case "wait": Wait(Number(arg)); return;
                 case "press": key.Press(); break;
                 case "release": key.Release(); break;
                 case "scroll": input.SelectByScroll(new InputAction.CallbackContext(new Vector2(0f, Number(arg)))); break;

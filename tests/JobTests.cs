@@ -238,7 +238,7 @@ namespace ImprovisedAmmo.Tests
             Assert.Equal("Normal", ClientHitFeedback.DescribeDamage(DamageTypes.Normal, p.Game.Held, true));
 
             var original = AccessTools.Method(typeof(ClientHitFeedback), nameof(ClientHitFeedback.DescribeDamage));
-            var harmony = new Harmony("meltetec.sulfur.improvisedammo");
+            var harmony = new Harmony(PluginInfo.Guid);
             harmony.Unpatch(original, HarmonyPatchType.Postfix, harmony.Id);
             try
             {
