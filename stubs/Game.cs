@@ -553,6 +553,15 @@ namespace PerfectRandom.Sulfur.Gameplay
             colorTextElements[0].color = _lastHUDColor;
         }
 
+        /// <summary>Each frame the counter shows the held gun's reserve.</summary>
+        private void Update()
+        {
+            var manager = StaticInstance<GameManager>.Instance;
+            if (manager == null || !(manager.EquipmentManager.CurrentHoldable is Weapon gun) || gun.inventoryItem == null) return;
+            ammoCounter.SetAmmoResource(gun.inventoryItem.UsesResource);
+            ammoCounter.SetStorageAmount(gun.GetStoredAmmo());
+        }
+
         private static T Part<T>(Transform parent, string name) where T : Component
         {
             var go = new GameObject(name, typeof(RectTransform));

@@ -84,7 +84,7 @@ namespace PerfectRandom.Sulfur.Core.Weapons
                 drawDefaultBullet = true, color = new float3(1f, 0.9f, 0.6f), coreColor = new float3(1f, 1f, 1f)
             };
             ProjectileSystem.StartProjectile(ray, data, null);
-            UpdateAmmo();
+            if (inventoryItem != null) inventoryItem.currentAmmo = iAmmoCurrent;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

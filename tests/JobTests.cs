@@ -58,8 +58,9 @@ namespace ImprovisedAmmo.Tests
         {
             using (Play.Set(Plugin.SwapMagOnCycle, false))
             {
-                var p = new Play("bag Item_Rock 12", "ammo 30", "press", "release", "wait 1");
+                var p = new Play("bag Item_Rock 12", "ammo 30", "press", "release", "wait 1", "status");
                 Assert.Same(Play.Row("Item_Rock"), Improvised.Selected(p.Game.Held));
+                Assert.Contains("[Status] HUD ammo counter: 60, icon Item_Rock,", p.Output);
                 Assert.Equal(12, p.InBag("Item_Rock"));
                 Assert.Equal(30, p.Game.Player.Stats.GetWorldResource(Nine));
             }
@@ -96,8 +97,12 @@ namespace ImprovisedAmmo.Tests
         }
 
         [Fact]
-        public void ShotsDealTheRowsDamageTheCounterShowsThePouchAndHolsteringResets()
+        public void ShotsToTheLastRoundDealTheRowsDamageTheCounterShowsThePouchAndHolsteringResets()
         {
+            var last = new Play("bag Item_Brain 2", "ammo 3", "press", "release", "wait 1");
+            Assert.Equal(6, Regex.Matches(last.Run("fire 6"), @"\[Projectile\] damage 240,").Count); // 40 × 6, none regular
+            Assert.Equal(0, last.Game.Held.iAmmoCurrent);
+
             var p = new Play(RubberLoaded);
             var o = p.Run("fire 1", "status");
             Assert.Contains("[Projectile] damage 32,", o);  // 40 × 0.8
