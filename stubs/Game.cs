@@ -557,7 +557,11 @@ namespace PerfectRandom.Sulfur.Gameplay
         private void Update()
         {
             var manager = StaticInstance<GameManager>.Instance;
-            if (manager == null || !(manager.EquipmentManager.CurrentHoldable is Weapon gun) || gun.inventoryItem == null) return;
+            if (manager != null && manager.EquipmentManager.CurrentHoldable is Weapon gun && gun.inventoryItem != null) ShowAmmo(gun);
+        }
+
+        public void ShowAmmo(Weapon gun)
+        {
             ammoCounter.SetAmmoResource(gun.inventoryItem.UsesResource);
             ammoCounter.SetStorageAmount(gun.GetStoredAmmo());
         }

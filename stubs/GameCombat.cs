@@ -112,9 +112,7 @@ namespace PerfectRandom.Sulfur.Core.Weapons
             if (inventoryItem != null) inventoryItem.currentAmmo = iAmmoCurrent;
             var manager = StaticInstance<GameManager>.Instance;
             var hud = UnityEngine.Object.FindAnyObjectByType<PlayerHUD>(FindObjectsInactive.Exclude);
-            if (manager == null || manager.EquipmentManager.CurrentHoldable != this || hud == null) return;
-            hud.ammoCounter.SetAmmoResource(Pool);
-            hud.ammoCounter.SetStorageAmount(GetStoredAmmo());
+            if (manager != null && manager.EquipmentManager.CurrentHoldable == this && hud != null) hud.ShowAmmo(this);
         }
     }
 
