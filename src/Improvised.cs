@@ -61,7 +61,7 @@ namespace ImprovisedAmmo
         ///Magazines read back from the save, per paperdoll slot: the items.json id of the weapon that stood there
         ///and each segment with its index in the magazine.
         private static readonly Dictionary<InventorySlot,
-            (int position, List<(int pocket, AmmoDef ammo, int count)> ammo)> savedMags = new();
+            (int weaponId, List<(int index, AmmoDef ammo, int count)> segments)> savedMags = new();
 
         #region Queries
 
@@ -79,7 +79,7 @@ namespace ImprovisedAmmo
             var pool = w.inventoryItem.UsesResource;
             // The item's resource counts only when the table lists a factor for it, so a pool
             // outside the table also yields 0.
-            return Table != null && Table.PoolFactor.ContainsKey(pool) ? pool : (WorldResources)0;
+            return Table != null && Table.PoolFactor.ContainsKey(pool) ? pool : 0;
         }
 
         /// <summary>
@@ -99,10 +99,10 @@ namespace ImprovisedAmmo
         {
             var bag = Bag;
             int inBag = bag != null ? bag.ItemCount(a.Id) : 0;
-            var (each, duct) = Table.Batch(pool, a);
+            var (rounds, items) = Table.Batch(pool, a);
             // Only whole batches count. With 7 items in the backpack, 3 items per batch making 5
             // shots, and 2 loose shots: 7 / 3 = 2 batches, 2 * 5 = 10, plus 2 gives 12.
-            return inBag / duct * each + Loose(pool, a);
+            return inBag / items * rounds + Loose(pool, a);
         }
 
         ///The ammo the player has chosen for a gun, or null for its own. A choice read back from the save for the
@@ -184,20 +184,20 @@ namespace ImprovisedAmmo
         ///batch makes beyond `n` stays loose; returns the shots taken.
         public static int Take(WorldResources pool, AmmoDef a, int n)
         {
-            int loosen = Loose(pool, a);
-            var (each, duct) = Table.Batch(pool, a);
+            int shots = Loose(pool, a);
+            var (rounds, items) = Table.Batch(pool, a);
             var bag = Bag;
             // Batches are drawn one at a time only while loose shots fall short of n and the
             // backpack still holds a whole batch, so no more than one batch overshoots.
-            while (loosen < n && bag != null && bag.ItemCount(a.Id) >= duct)
+            while (shots < n && bag != null && bag.ItemCount(a.Id) >= items)
             {
-                bag.RemoveItem(AssetAccess.GetAsset(a.Id), "ImprovisedAmmo", duct);
-                loosen += each;
+                bag.RemoveItem(AssetAccess.GetAsset(a.Id), "ImprovisedAmmo", items);
+                shots += rounds;
             }
             // With n = 2, no loose shots and a batch making 5: one batch is drawn, 2 are taken and
             // 3 stay loose. When the backpack runs short, fewer than n are returned.
-            int took = Math.Min(n, loosen);
-            loose[(pool, a.Id)] = loosen - took;
+            int took = Math.Min(n, shots);
+            loose[(pool, a.Id)] = shots - took;
             return took;
         }
 
@@ -366,9 +366,9 @@ namespace ImprovisedAmmo
                         // One weapon per slot: a record for a different weapon id in the same slot
                         // starts a fresh list, replacing the one built so far, so the last id read
                         // for a slot wins.
-                        if (!savedMags.TryGetValue(slot, out var ms) || ms.position != id)
+                        if (!savedMags.TryGetValue(slot, out var ms) || ms.weaponId != id)
                             savedMags[slot] = ms = (id, new List<(int, AmmoDef, int)>());
-                        ms.ammo.Add((idx, a, kv.Value));
+                        ms.segments.Add((idx, a, kv.Value));
                     }
                 }
                 else if (kv.Key.StartsWith(ChoicePrefix))
@@ -433,14 +433,14 @@ namespace ImprovisedAmmo
             // The saved entry is removed before the id check, so each slot's magazine is restored
             // at most once, even when a different weapon now stands there.
             savedMags.Remove(slot);
-            if (ms.position != item.itemDefinition.id.value) return;   //another weapon was saved here
+            if (ms.weaponId != item.itemDefinition.id.value) return;   //another weapon was saved here
             var pool = item.UsesResource;
             // A maximum of zero or below is treated as unlimited room.
             int room = w.iAmmoMax > 0 ? w.iAmmoMax - w.iAmmoCurrent : int.MaxValue;
             // Sorting by saved index brings back oldest-first order.
-            ms.ammo.Sort((a, b) => a.pocket.CompareTo(b.pocket));
+            ms.segments.Sort((a, b) => a.index.CompareTo(b.index));
             int restored = 0;
-            foreach (var (pocket, ammo, count) in ms.ammo)
+            foreach (var (index, ammo, count) in ms.segments)
             {
                 // Saved [0: A 5, 1: B 3], loose A 4 and B 10, room 6: A moves min(5, 4, 6) = 4
                 // leaving room 2, then B moves 2, so restored is 6.
