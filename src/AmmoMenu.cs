@@ -246,8 +246,8 @@ namespace ImprovisedAmmo
         private void Build()
         {
             // The cast holds because Get creates the object with a RectTransform.
-            RectTransform size = (RectTransform)transform;
-            Stretch(size);
+            RectTransform menuRect = (RectTransform)transform;
+            Stretch(menuRect);
 
             // borrow the gadget slot sprites from the real hud
             Transform slotbgT = hud.gadget0Icon != null ? hud.gadget0Icon.transform.parent : null;
@@ -260,7 +260,7 @@ namespace ImprovisedAmmo
             TextMeshProUGUI likeColored = hud.colorTextElements != null && hud.colorTextElements.Length > 0 ? hud.colorTextElements[0] : likeText;
 
             root = new GameObject("Root", typeof(RectTransform)).GetComponent<RectTransform>();
-            root.SetParent(size, false);
+            root.SetParent(menuRect, false);
             root.anchorMin = root.anchorMax = new Vector2(0.5f, 0.5f);
             root.pivot = new Vector2(0.5f, 0.5f);
             root.anchoredPosition = new Vector2(0f, -70f);

@@ -141,10 +141,10 @@ namespace ImprovisedAmmo
             // Only shots that started with an improvised round on top touch the loaded stack.
             if (!Firing.ContainsKey(__instance)) return;
             // the rounds the shot used come off the loaded stack
-            int fromCharge = Mathf.Max(0, __state - __instance.iAmmoCurrent);
+            int used = Mathf.Max(0, __state - __instance.iAmmoCurrent);
             // With 12 rounds before the shot and 11 after, 1 round is popped. The Max keeps a
             // magazine that grew during the call from producing a negative count.
-            Improvised.PopLoaded(__instance, fromCharge, false);
+            Improvised.PopLoaded(__instance, used, false);
             // Firing stays set until the next shot or until the weapon is unselected
         }
 
